@@ -18,18 +18,13 @@ using Server.Client;
 using Server.Components;
 using Server.Configuration;
 using Server.Database;
-using Server.Database.Reports;
-using Server.Endpoints;
-using Server.Endpoints.LocalPrinter;
 using Server.Hubs;
 using Server.Infrastructure;
-using Shared.Common.Common;
 using Shared.Common.Enums;
 using Shared.Common.MessagePack;
 using Shared.Common.Services;
 using Shared.Common.Util;
 using Shared.DI.Infrastructure;
-using Shared.UI;
 using System.Text.Json;
 using Velopack;
 using Velopack.Locators;
@@ -117,6 +112,8 @@ public static class Program
 				programLogger.LogInformation("Configração Api inválida");
 				return 1;
 			}
+
+			builder.Services.AddSingleton(appSettings);
 
 			// Binds every interface on the configured port; the port is only used after
 			// Api.IsValid passes.

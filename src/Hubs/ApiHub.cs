@@ -1,0 +1,5 @@
+using Microsoft.AspNetCore.SignalR;
+
+namespace Server.Hubs;
+
+public class ApiHub : Hub;

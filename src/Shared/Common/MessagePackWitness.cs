@@ -1,0 +1,6 @@
+using PolyType;
+
+namespace Shared.Common.MessagePack;
+
+[GenerateShapeFor<string>]
+public partial class MessagePackWitness;
