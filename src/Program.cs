@@ -102,14 +102,14 @@ public static class Program
 			if (!appSettings.Database.IsValid())
 			{
 				Console.WriteLine("Configração Base de Dados inválida");
-				programLogger.LogInformation("Configração Base de Dados inválida");
+				programLogger.LogError("Configração Base de Dados inválida");
 				return 1;
 			}
 
 			if (!appSettings.Api.IsValid())
 			{
 				Console.WriteLine("Configração Api inválida");
-				programLogger.LogInformation("Configração Api inválida");
+				programLogger.LogError("Configração Api inválida");
 				return 1;
 			}
 
@@ -174,8 +174,8 @@ public static class Program
 					var migrationService =
 						scope.ServiceProvider.GetRequiredService<IMigrationService>();
 
-					// When both options are given, --to wins and --step is ignored.
-					if (to is not null)
+					// When both options are given, a non-blank --to wins and --step is ignored.
+					if (!string.IsNullOrWhiteSpace(to))
 					{
 						migrationService.RollbackTo(to);
 					}

@@ -22,6 +22,9 @@ public class MaintenanceTests
 		(code, output) = ServerRunner.Run();
 		Assert.Equal(1, code);
 		Assert.Contains("Configração Api inválida", output);
+		var log = File.ReadAllText(Path.Combine(ServerRunner.DataDirectory, "Logs", $"log-{DateTime.Now:yyyyMMdd}.txt"));
+		Assert.Contains("[ERR] Configração Base de Dados inválida", log);
+		Assert.Contains("[ERR] Configração Api inválida", log);
 	}
 
 	[Fact]
@@ -47,6 +50,10 @@ public class MaintenanceTests
 		Assert.Empty(context.Database.GetAppliedMigrations());
 		Assert.Equal(0, ServerRunner.Run("migrations", "rollback", "--to", initial).Code);
 		Assert.Equal([initial], context.Database.GetAppliedMigrations());
+		// A blank --to leaves the rollback to --step.
+		Assert.Equal(0, ServerRunner.Run("migrations", "rollback", "--to", " ", "--step", "1").Code);
+		Assert.Empty(context.Database.GetAppliedMigrations());
+		context.Database.Migrate();
 		Assert.Equal(0, ServerRunner.Run("migrations", "rollback", "--to", "0").Code);
 		Assert.Empty(context.Database.GetAppliedMigrations());
 
